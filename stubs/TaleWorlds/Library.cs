@@ -1,0 +1,75 @@
+// Stand-in for the game's TaleWorlds.Library assembly: the vector and matrix types that the
+// mission mod uses. Not the game's code.
+using System;
+
+namespace TaleWorlds.Library
+{
+    public struct Vec3
+    {
+        public float x, y, z, w;
+
+        public Vec3(float x = 0f, float y = 0f, float z = 0f, float w = -1f)
+        {
+            this.x = x; this.y = y; this.z = z; this.w = w;
+        }
+
+        public float X => x;
+        public float Y => y;
+        public float Z => z;
+        public float Length => (float)Math.Sqrt(x * x + y * y + z * z);
+        public static Vec3 Zero => new Vec3();
+
+        public static Vec3 operator +(Vec3 a, Vec3 b) => new Vec3(a.x + b.x, a.y + b.y, a.z + b.z);
+        public static Vec3 operator *(Vec3 a, float f) => new Vec3(a.x * f, a.y * f, a.z * f);
+
+        public static Vec3 CrossProduct(Vec3 a, Vec3 b)
+            => new Vec3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+
+        // Scales the vector to length 1 (a zero vector stays zero) and returns its old length.
+        public float Normalize()
+        {
+            float length = Length;
+            if (length > 0f) this = this * (1f / length);
+            return length;
+        }
+
+        public Vec3 NormalizedCopy()
+        {
+            Vec3 copy = this;
+            copy.Normalize();
+            return copy;
+        }
+
+        public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
+    }
+
+    // Side, forward and up axes.
+    public struct Mat3
+    {
+        public Vec3 s, f, u;
+
+        public static Mat3 Identity => new Mat3 { s = new Vec3(1f), f = new Vec3(0f, 1f), u = new Vec3(0f, 0f, 1f) };
+
+        public void RotateAboutSide(float radians)
+        {
+            float cos = (float)Math.Cos(radians), sin = (float)Math.Sin(radians);
+            Vec3 oldF = f;
+            f = oldF * cos + u * sin;
+            u = u * cos + oldF * -sin;
+        }
+
+        public void Orthonormalize()
+        {
+            f.Normalize();
+            s = Vec3.CrossProduct(f, u);
+            s.Normalize();
+            u = Vec3.CrossProduct(s, f);
+        }
+    }
+
+    public struct MatrixFrame
+    {
+        public Mat3 rotation;
+        public Vec3 origin;
+    }
+}
