@@ -91,8 +91,8 @@ namespace Tests
         [InlineData("null")]
         public void MissingBrokenOrNullConfigGivesTheDefaults(string configText)
         {
-            Load(configText);
             if (configText == null) File.Delete(ConfigPath);
+            else File.WriteAllText(ConfigPath, configText);
             Main.config = null;
             main.CallSubModuleLoad();
             File.WriteAllText(ConfigPath, ShippedConfig);
