@@ -127,13 +127,16 @@ namespace Tests
         {
             Load();
             StartMission();
-            Agent soldier = AddAgent(3f);
+            Agent soldier = AddAgent(3f), ridden = AddAgent(3f);
+            ridden.IsMount = true;
+            player.Mount(ridden);
             Mission.Missile arrow = Fire(7);
             Tick(pressHotkey: true);
 
             Assert.True(Main.zaWarudo);
             Assert.Equal((Agent.ControllerType.None, 0.01f, (Agent.MovementControlFlag)0), (soldier.Controller, soldier.MaximumSpeedLimit, soldier.MovementFlags));
             Assert.Equal(Agent.ControllerType.Player, player.Controller);
+            Assert.Equal((Agent.ControllerType.AI, -1f), (ridden.Controller, ridden.MaximumSpeedLimit));
             Assert.Empty(mission.Missiles);
             Main.Missile stuck = Assert.Single(Main.missiles);
             Assert.Same(arrow, stuck.missile);

@@ -287,7 +287,8 @@ namespace ZaWarudo
                         agentsStillMoving.Clear();
                         agentsToDie.Clear();
                         foreach (var agent in Mission.Current.Agents) {
-                            if (agent != Mission.Current.MainAgent) {
+                            // The player's own mount keeps moving with the player.
+                            if (agent != Mission.Current.MainAgent && agent != Mission.Current.MainAgent.MountAgent) {
                                 // This near-zero limit stays until time resumes.
                                 agent.SetMaximumSpeedLimit(0.01f, false);
                                 // Foot soldiers and mounts carrying a rider are halted at once;
