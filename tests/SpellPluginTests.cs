@@ -95,7 +95,9 @@ namespace Tests
             Assert.Equal((100f, 100f), (caster.playerHealth, near.playerHealth));
             GameObject sphere = GameObject.FindFirstObjectByType<Renderer>().gameObject;
             Assert.Null(sphere.GetComponent<Collider>());
-            Assert.Equal(new Color(1f, 0.85f, 0f, 0.25f), sphere.GetComponent<Renderer>().material.GetColor("_BaseColor"));
+            Material material = sphere.GetComponent<Renderer>().material;
+            Assert.Equal(new Color(1f, 0.85f, 0f, 0.25f), material.GetColor("_BaseColor"));
+            Assert.Equal((true, 3000, 0f), (material.IsKeywordEnabled("_SURFACE_TYPE_TRANSPARENT"), material.renderQueue, material.GetFloat("_ZWrite")));
 
             Frames(29);
             Assert.Equal(25f, sphere.transform.localScale.x, 2);

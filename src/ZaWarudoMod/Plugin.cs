@@ -139,10 +139,18 @@ namespace ZaWarudoMod
             Shader transparent = Shader.Find("HDRP/Lit");
             Material mat = new Material(transparent);
             // These are HDRP Lit properties: _SurfaceType 1 makes the surface transparent, so the
-            // 0.25 alpha in _BaseColor shows. This relies on the scene using HDRP.
+            // 0.25 alpha in _BaseColor shows. This relies on the scene using HDRP. Set from code,
+            // the keywords, alpha blending, depth writes and render queue that go with a
+            // transparent surface must be set too.
             mat.SetFloat("_SurfaceType", 1f);
             mat.SetFloat("_BlendMode", 0f);
             mat.SetFloat("_AlphaCutoffEnable", 0f);
+            mat.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
+            mat.EnableKeyword("_BLENDMODE_ALPHA");
+            mat.SetFloat("_SrcBlend", 5f);   // SrcAlpha
+            mat.SetFloat("_DstBlend", 10f);  // OneMinusSrcAlpha
+            mat.SetFloat("_ZWrite", 0f);
+            mat.renderQueue = 3000;          // Transparent
             mat.SetColor("_BaseColor", new Color(1f, 0.85f, 0f, 0.25f));
             sphere.GetComponent<Renderer>().material = mat;
             // The collider is removed so the growing sphere cannot block movement or appear in

@@ -298,12 +298,17 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
+        private readonly HashSet<string> keywords = new HashSet<string>();
 
         public Material(Shader shader) { this.shader = shader; }
 
         public Shader shader { get; }
+        public int renderQueue { get; set; } = -1;
 
+        public void EnableKeyword(string keyword) => keywords.Add(keyword);
+        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetFloat(string name, float value) => properties[name] = value;
+        public float GetFloat(string name) => (float)properties[name];
         public void SetColor(string name, Color value) => properties[name] = value;
         public Color GetColor(string name) => (Color)properties[name];
     }
