@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using TaleWorlds.Core;
-using TaleWorlds.DotNet;
 using TaleWorlds.Engine;
 using TaleWorlds.InputSystem;
 using TaleWorlds.Library;
@@ -167,8 +166,7 @@ namespace ZaWarudo
 
                         if (config.playSoundEffect)
                         {
-                            int soundCode = CombatSoundContainer.SoundCodeMissionCombatPlayerhit;
-                            Mission.Current.MakeSoundOnlyOnRelatedPeer(soundCode, Mission.Current.GetCameraFrame().origin, Mission.Current.MainAgent.Index);
+                            Mission.Current.MakeSoundOnlyOnRelatedPeer(CombatSoundContainer.SoundCodeMissionCombatPlayerhit, Mission.Current.GetCameraFrame().origin, Mission.Current.MainAgent.Index);
                         }
                     }
 
@@ -210,11 +208,6 @@ namespace ZaWarudo
                             Mission.Missile currentMissile = missile.missile;
                             currentMissileGameEntity = currentMissile.Entity;
                             var spawnedItem = missile.spawnedItem;
-                            var missionWeapon = missile.missionWeapon;
-                            Mat3.Identity.Orthonormalize();
-                            Vec3 velocity = currentMissile.GetVelocity();
-                            MatrixFrame matrixFrame = missile.matrixFrame;
-                            float missileSpeed = currentMissile.Weapon.Weapons.GetRandomElement().MissileSpeed;
                             if (spawnedItem.GameEntity != null)
                             {
                                 addMissileToMission(missile);
@@ -396,26 +389,17 @@ namespace ZaWarudo
         {
             missile.Entity.SetMobility(GameEntity.Mobility.stationary);
             MatrixFrame globalFrame = missile.Entity.GetGlobalFrame();
-            var weaponComponentData = missile.Weapon.Weapons.GetRandomElement();
-            float missileRotateSpeed = ManagedParameters.Instance.GetManagedParameter(ManagedParametersEnum.MissileRotateSpeed);
-            Vec3 velocity = missile.GetVelocity();
-            Vec3 axis = new Vec3(0f, 0f, 0f, -1f);
-            Vec3 vec = Vec3.CrossProduct(velocity, axis.NormalizedCopy());
-            vec.Normalize();
-            Vec3 velocity2 = missile.GetVelocity();
-            velocity2.Normalize();
             // A quarter turn (-π/2) about the side axis. addMissileToMission turns its stored
             // frame by +π/2.
             globalFrame.rotation.RotateAboutSide(-1.5707964f);
-            Vec3 zero = Vec3.Zero;
             Mission.Current.HandleMissileCollisionReaction(missile.Index, Mission.MissileCollisionReaction.Stick, globalFrame, missile.ShooterAgent, null, false,
-                Convert.ToSByte(-1), null, zero, zero, -1);
+                -1, null, Vec3.Zero, Vec3.Zero, -1);
             // The missile is removed both as a client and through the private
             // RemoveMissileAtIndex, which is reached by reflection.
             Mission.Current.RemoveMissileAsClient(missile.Index);
             Traverse.Create(Mission.Current).Method("RemoveMissileAtIndex", new object[] { missile.Index }).GetValue();
             // The stuck missile is the last spawned mission object:
-            SpawnedItemEntity lastSpawnedItem = (SpawnedItemEntity)Mission.Current.ActiveMissionObjects.ToList().Last();
+            SpawnedItemEntity lastSpawnedItem = (SpawnedItemEntity)Mission.Current.ActiveMissionObjects.Last();
             // The missile is recorded only after its removal and the spawning of its stuck item.
             missiles.Add(new Missile(missile, lastSpawnedItem));
         }

@@ -13,8 +13,6 @@ namespace TaleWorlds.Core
         public State CurrentState { get; set; } = State.Running;
     }
 
-    public enum ManagedParametersEnum { MissileRotateSpeed }
-
     public class BasicCharacterObject
     {
         public Equipment Equipment { get; } = new Equipment();

@@ -22,24 +22,6 @@ namespace TaleWorlds.Library
         public static Vec3 operator +(Vec3 a, Vec3 b) => new Vec3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vec3 operator *(Vec3 a, float f) => new Vec3(a.x * f, a.y * f, a.z * f);
 
-        public static Vec3 CrossProduct(Vec3 a, Vec3 b)
-            => new Vec3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-
-        // Scales the vector to length 1 (a zero vector stays zero) and returns its old length.
-        public float Normalize()
-        {
-            float length = Length;
-            if (length > 0f) this = this * (1f / length);
-            return length;
-        }
-
-        public Vec3 NormalizedCopy()
-        {
-            Vec3 copy = this;
-            copy.Normalize();
-            return copy;
-        }
-
         public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
     }
 
@@ -56,14 +38,6 @@ namespace TaleWorlds.Library
             Vec3 oldF = f;
             f = oldF * cos + u * sin;
             u = u * cos + oldF * -sin;
-        }
-
-        public void Orthonormalize()
-        {
-            f.Normalize();
-            s = Vec3.CrossProduct(f, u);
-            s.Normalize();
-            u = Vec3.CrossProduct(s, f);
         }
     }
 
