@@ -8,7 +8,7 @@ namespace ZaWarudo
     {
         [HarmonyPrefix]
         [HarmonyPatch("AdjustSpeedLimit")]
-        private static bool TickPreFix(FormationMovementComponent __instance)
+        private static bool AdjustSpeedLimitPreFix(FormationMovementComponent __instance)
         {
             // While time is stopped, the original AdjustSpeedLimit is skipped, leaving the agents'
             // speed limits as set on activation.

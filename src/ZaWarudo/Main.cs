@@ -408,14 +408,14 @@ namespace ZaWarudo
         /// Only slots 0 to 4 are checked. One usage per item is picked at random, so an item with
         /// several usages can be passed over on one call and matched on another.
         /// </summary>
-        public static WeaponComponentData findRangedWeapon(Equipment Equipment)
+        public static WeaponComponentData findRangedWeapon(Equipment equipment)
         {
             WeaponComponentData weaponData;
             for (int i = 0; i < 5; i++)
             {
-                if (Equipment[i].Item == null || Equipment[i].Item.WeaponComponent == null)
+                if (equipment[i].Item == null || equipment[i].Item.WeaponComponent == null)
                     continue;
-                weaponData = Equipment[i].Item.WeaponComponent.Weapons.GetRandomElement();
+                weaponData = equipment[i].Item.WeaponComponent.Weapons.GetRandomElement();
                 if (weaponData.WeaponFlags.HasFlag(WeaponFlags.RangedWeapon))
                 {
                     return weaponData;

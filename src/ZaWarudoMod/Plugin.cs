@@ -136,8 +136,8 @@ namespace ZaWarudoMod
             sphere.transform.position = center;
             sphere.transform.localScale = Vector3.zero;
 
-            Shader transparent = Shader.Find("HDRP/Lit");
-            Material mat = new Material(transparent);
+            Shader litShader = Shader.Find("HDRP/Lit");
+            Material mat = new Material(litShader);
             // These are HDRP Lit properties: _SurfaceType 1 makes the surface transparent, so the
             // 0.25 alpha in _BaseColor shows. This relies on the scene using HDRP. Set from code,
             // the keywords, alpha blending, depth writes and render queue that go with a
@@ -215,11 +215,11 @@ namespace ZaWarudoMod
             if (!Input.GetKeyDown(KeyCode.F6)) return;
 
             // Server/host only.
-            IReadOnlyList<FishNet.Managing.NetworkManager> nms = FishNet.Managing.NetworkManager.Instances;
-            FishNet.Managing.NetworkManager nm = (nms != null && nms.Count > 0) ? nms[0] : null;
+            IReadOnlyList<FishNet.Managing.NetworkManager> networkManagers = FishNet.Managing.NetworkManager.Instances;
+            FishNet.Managing.NetworkManager networkManager = (networkManagers != null && networkManagers.Count > 0) ? networkManagers[0] : null;
             // Only the first NetworkManager instance is checked. Clients, and the case with no
             // manager at all, return here.
-            if (nm == null || (!nm.IsServerStarted && !nm.IsHostStarted))
+            if (networkManager == null || (!networkManager.IsServerStarted && !networkManager.IsHostStarted))
                 return;
 
             // This takes whichever PlayerMovement Unity finds first, which may not be the local
