@@ -6,6 +6,7 @@ using System.Reflection;
 using BepInEx;
 using UnityEngine;
 using UnityEngine.Networking;
+using UnityEngine.Rendering;
 using BlackMagicAPI.Helpers;
 using BlackMagicAPI.Managers;
 using BlackMagicAPI.Modules.Spells;
@@ -147,10 +148,10 @@ namespace ZaWarudoMod
             mat.SetFloat("_AlphaCutoffEnable", 0f);
             mat.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
             mat.EnableKeyword("_BLENDMODE_ALPHA");
-            mat.SetFloat("_SrcBlend", 5f);   // SrcAlpha
-            mat.SetFloat("_DstBlend", 10f);  // OneMinusSrcAlpha
+            mat.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
+            mat.SetFloat("_DstBlend", (float)BlendMode.OneMinusSrcAlpha);
             mat.SetFloat("_ZWrite", 0f);
-            mat.renderQueue = 3000;          // Transparent
+            mat.renderQueue = (int)RenderQueue.Transparent;
             mat.SetColor("_BaseColor", new Color(1f, 0.85f, 0f, 0.25f));
             sphere.GetComponent<Renderer>().material = mat;
             // The collider is removed so the growing sphere cannot block movement or appear in

@@ -1,7 +1,7 @@
 // Stand-in for Unity's UnityEngine: objects and components, the frame loop with its coroutines and
-// delayed destroys, physics queries over colliders, audio sources, materials and textures. Only
-// what the spell plug-in calls, plus Frame.Step and Input.PressKey for the host that stands in for
-// the game. Not Unity's code.
+// delayed destroys, physics queries over colliders, audio sources, materials and textures, and the
+// blend modes and render queues of UnityEngine.Rendering. Only what the spell plug-in calls, plus
+// Frame.Step and Input.PressKey for the host that stands in for the game. Not Unity's code.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -346,4 +346,10 @@ namespace UnityEngine
 
         public void Play() => isPlaying = clip;
     }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum RenderQueue { Transparent = 3000 }
 }
