@@ -6,11 +6,11 @@ namespace TaleWorlds.Library
 {
     public struct Vec3
     {
-        public float x, y, z, w;
+        public float x, y, z;
 
-        public Vec3(float x = 0f, float y = 0f, float z = 0f, float w = -1f)
+        public Vec3(float x = 0f, float y = 0f, float z = 0f)
         {
-            this.x = x; this.y = y; this.z = z; this.w = w;
+            this.x = x; this.y = y; this.z = z;
         }
 
         public float X => x;
